@@ -569,10 +569,7 @@ namespace DXF
             double bestDistance = double.MaxValue;
             for (int i = 1; i < 256; i++)
             {
-                double distance = Distance(color, palette[i]);
-                // Index 7 stands for black and white alike.
-                if (i == 7)
-                    distance = Math.Min(distance, Distance(color, Color.Black));
+                double distance = Math.Pow(color.R - palette[i].R, 2) + Math.Pow(color.G - palette[i].G, 2) + Math.Pow(color.B - palette[i].B, 2);
                 if (distance < bestDistance)
                 {
                     bestDistance = distance;
@@ -582,20 +579,15 @@ namespace DXF
             return best;
         }
 
-        private static double Distance(Color a, Color b)
-        {
-            return Math.Pow(a.R - b.R, 2) + Math.Pow(a.G - b.G, 2) + Math.Pow(a.B - b.B, 2);
-        }
-
         /// <summary>
-        /// The standard palette: 1-9 the named colours; 10-249 hues 15 degrees apart, each in five
+        /// The standard palette: 1-9 the named colours (7 drawn black on paper); 10-249 hues 15 degrees apart, each in five
         /// brightnesses, full and half saturated; 250-255 greys.
         /// </summary>
         private static Color[] BuildPalette()
         {
             Color[] colors = new Color[256];
             Color[] named = { Color.Black, Color.FromArgb(255, 0, 0), Color.FromArgb(255, 255, 0), Color.FromArgb(0, 255, 0),
-                Color.FromArgb(0, 255, 255), Color.FromArgb(0, 0, 255), Color.FromArgb(255, 0, 255), Color.FromArgb(255, 255, 255),
+                Color.FromArgb(0, 255, 255), Color.FromArgb(0, 0, 255), Color.FromArgb(255, 0, 255), Color.FromArgb(0, 0, 0),
                 Color.FromArgb(128, 128, 128), Color.FromArgb(192, 192, 192) };
             Array.Copy(named, colors, named.Length);
             int[] values = { 255, 204, 153, 127, 76 };

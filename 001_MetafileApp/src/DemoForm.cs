@@ -322,7 +322,7 @@ namespace MetafileApp
 				return;
 			// mf1 now refers to this file-backed metafile instead of the on-screen one, so the
 			// Form To buttons afterwards act on it.
-			mf1 =new Meta.MetaForm(dlgSave.FileName, Form.ActiveForm ,500, 500,EmfType.EmfPlusDual,false);
+			mf1 =new Meta.MetaForm(dlgSave.FileName, this ,500, 500,EmfType.EmfPlusDual,false);
 			Draw_Demo();
 			mf1.mfGraph.Dispose();
 			mf1.Free();
@@ -358,7 +358,7 @@ namespace MetafileApp
         private void Form1_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
         {
 			if (mf1==null)
-				mf1=new Meta.MetaForm(Form.ActiveForm,EmfType.EmfPlusDual,true);
+				mf1=new Meta.MetaForm(this,EmfType.EmfPlusDual,true);
 			else
 				return;		
 			Draw_Demo();
@@ -384,11 +384,11 @@ namespace MetafileApp
 			mf1.mfGraph.DrawRectangle(new Pen(Color.Red,1),200,70,50,50);
 			mf1.mfGraph.FillRectangle(Brushes.Yellow,220,75,25,25);
 			mf1.mfGraph.DrawLine(new Pen(Color.Blue,1),180,90,260,90);
-			// The hatch background takes Form.ActiveForm.BackColor, so this needs an active form;
-			// Form.ActiveForm is null when the application is not in the foreground.
-			Brush h=new HatchBrush(HatchStyle.ForwardDiagonal,Color.Green,Form.ActiveForm.BackColor);
+			// The hatch background takes the form's BackColor. this would be null when
+			// the application is not in the foreground, or just after a dialog closes under Mono.
+			Brush h=new HatchBrush(HatchStyle.ForwardDiagonal,Color.Green,this.BackColor);
 			mf1.mfGraph.FillRectangle(h,270,70,60,60);
-			h=new HatchBrush(HatchStyle.ForwardDiagonal,Color.Green,Form.ActiveForm.BackColor);
+			h=new HatchBrush(HatchStyle.ForwardDiagonal,Color.Green,this.BackColor);
 			mf1.mfGraph.FillEllipse(h,350,75,40,25);
 			mf1.mfGraph.DrawEllipse(Pens.Black,350,75,40,25);
 			mf1.mfGraph.DrawEllipse(Pens.Black,350,75,40,25);
@@ -397,7 +397,7 @@ namespace MetafileApp
 			Pen pen=new Pen(Brushes.Blue,1);
 			pen.DashStyle=DashStyle.DashDot;
 			mf1.mfGraph.DrawEllipse(pen,435,75,25,50);
-			h=new HatchBrush(HatchStyle.DiagonalCross,Color.Red,Form.ActiveForm.BackColor);
+			h=new HatchBrush(HatchStyle.DiagonalCross,Color.Red,this.BackColor);
 			mf1.mfGraph.FillRectangle(h,200,150,50,25);
 			pen.DashStyle=DashStyle.Dash;
 			mf1.mfGraph.DrawRectangle(pen,200,150,50,25);
@@ -415,7 +415,7 @@ namespace MetafileApp
 			PointF p7=new PointF(260,250);
 			PointF[] line={p1,p2,p3,p4,p5,p6,p7}; 
 			mf1.mfGraph.DrawLines(Pens.Red,line);
-			h=new HatchBrush(HatchStyle.DiagonalCross,Color.Maroon,Form.ActiveForm.BackColor);
+			h=new HatchBrush(HatchStyle.DiagonalCross,Color.Maroon,this.BackColor);
 			mf1.mfGraph.DrawString("PolyLine Hatch",new Font("Times new Roman",8),Brushes.Red,275,215);
 			mf1.mfGraph.FillPolygon(h,new PointF[] {new Point(280,270),new Point(300,230),new Point(340,270)});
 			Point[] bezier={new Point(400,230), new Point(420,250), new Point(440,270), 
@@ -670,7 +670,7 @@ namespace MetafileApp
 			if (dlgSave.FileName=="")
 				return;
 
-			Meta.MetaForm mf=new Meta.MetaForm(Form.ActiveForm, 
+			Meta.MetaForm mf=new Meta.MetaForm(this, 
 				EmfType.EmfPlusDual,false);
 			GraphicsPath gp=new GraphicsPath();
 			gp.AddLine(10,20,40,20);
@@ -753,7 +753,7 @@ namespace MetafileApp
 			if (dlgSave.FileName=="")
 				return;
 
-			Meta.MetaForm mf=new Meta.MetaForm(Form.ActiveForm, 
+			Meta.MetaForm mf=new Meta.MetaForm(this, 
 				EmfType.EmfPlusDual,false);
 			GraphicsPath gp=new GraphicsPath();
 			gp.AddRectangle(new Rectangle(200,70, 50,50));

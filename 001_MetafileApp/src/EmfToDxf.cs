@@ -8,6 +8,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Text;
 using DXF;
 
@@ -42,7 +43,8 @@ namespace Meta
         private State state = new State();
         /// <summary>The figures of the path being built, each a bézier chain in device pixels.</summary>
         private List<List<double[]>> figures;
-        private readonly List<bool> closed = new List<bool>();
+        /// <summary>Whether each figure holds a bézier run; one without is stroked as a polyline.</summary>
+        private readonly List<bool> curved = new List<bool>();
 
         public EmfToDxf(byte[] bytes, Rectangle bounds, float dpi)
         {
@@ -108,7 +110,7 @@ namespace Meta
                     if (figures != null)
                     {
                         figures.Add(new List<double[]> { state.Position });
-                        closed.Add(false);
+                        curved.Add(false);
                     }
                     break;
                 case 54: // LINETO
@@ -119,13 +121,12 @@ namespace Meta
                         Draw(new List<double[]> { state.Position, to }, false, false);
                     state.Position = to;
                     break;
-                case 59: figures = new List<List<double[]>>(); closed.Clear(); break;
+                case 59: figures = new List<List<double[]>>(); curved.Clear(); break;
                 case 61: // CLOSEFIGURE
                     if (figures != null && figures.Count > 0)
                     {
                         List<double[]> figure = figures[figures.Count - 1];
                         Extend(new List<double[]> { figure[0] }, false);
-                        closed[closed.Count - 1] = true;
                     }
                     break;
                 case 60: break;
@@ -135,8 +136,8 @@ namespace Meta
                     if (type != 64)
                         Fill(figures.ConvertAll(Flatten));
                     if (type != 62)
-                        foreach (List<double[]> figure in figures)
-                            Draw(figure, false, true);
+                        for (int i = 0; i < figures.Count; i++)
+                            Draw(curved[i] ? figures[i] : figures[i].Where((point, k) => k % 3 == 0).ToList(), false, curved[i]);
                     figures = null;
                     break;
                 case 43: // RECTANGLE
@@ -225,11 +226,12 @@ namespace Meta
             if (figures.Count == 0)
             {
                 figures.Add(new List<double[]> { state.Position });
-                closed.Add(false);
+                curved.Add(false);
             }
             List<double[]> figure = figures[figures.Count - 1];
             if (curve)
             {
+                curved[curved.Count - 1] = true;
                 figure.AddRange(run);
                 return;
             }
