@@ -94,7 +94,7 @@ namespace Meta
             Rectangle bounds = clip
                 ? Control.FromHandle(handle).ClientRectangle
                 : Rectangle.FromLTRB(BitConverter.ToInt32(bytes, 8), BitConverter.ToInt32(bytes, 12),
-                    BitConverter.ToInt32(bytes, 16) + 1, BitConverter.ToInt32(bytes, 20) + 1);
+                    BitConverter.ToInt32(bytes, 16), BitConverter.ToInt32(bytes, 20));
             new EmfToDxf(bytes, bounds, Dpi(handle)).Save(Path.ChangeExtension(emfFileName, ".dxf"));
         }
     }
