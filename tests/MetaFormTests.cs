@@ -212,7 +212,7 @@ namespace Tests
                 Assert.All(lines, l => Assert.Equal(ColorIndex(Color.Green), l[62]));
                 var solid = entities.Single(e => e.Type == "SOLID");
                 Assert.Equal(ColorIndex(Color.Red), solid[62]);
-                Assert.Equal(new[] { 100 * mm, 60 * mm, 140 * mm, 100 * mm }, new[] { solid.Number(10), solid.Number(20), solid.Number(11), solid.Number(32) }, new Tolerance(0.01));
+                Assert.Equal(new[] { 100 * mm, 60 * mm, 140 * mm, 100 * mm }, new[] { solid.Number(10), solid.Number(20), solid.Number(11), solid.Number(23) }, new Tolerance(0.01));
             }
         }
 
