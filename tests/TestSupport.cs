@@ -10,21 +10,11 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Every test runs with a temporary HOME, so the data folder, Mono's registry and its DPAPI
-    /// keys never touch a real user's data; each test also gets a scratch folder.
+    /// Each test gets a scratch folder. The data folder, Mono's registry and its DPAPI keys live
+    /// under HOME, which the test command sets to a temporary folder (README, .ci/run).
     /// </summary>
     public abstract class TestBase : IDisposable
     {
-        public static readonly string Home = Path.Combine(Path.GetTempPath(), "tests-home-" + Guid.NewGuid().ToString("N"));
-
-        static TestBase()
-        {
-            Directory.CreateDirectory(Home);
-            Environment.SetEnvironmentVariable("HOME", Home);
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", null);
-            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
-        }
-
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "tests-" + Guid.NewGuid().ToString("N"));
 
         protected TestBase()
