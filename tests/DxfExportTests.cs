@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Drawing;
 using System.IO;
@@ -170,6 +171,88 @@ namespace Tests
             }
             // Every arrow type draws its own shape.
             Assert.Equal(n, shapes.Distinct().Count());
+        }
+        [Fact]
+        public void ClearResetsEveryFieldAndGivesANewPointList()
+        {
+            DXFData data = new DXFData { text = "x", height = 1, rotation = 2, radius = 3, startAngle = 4, endAngle = 5, thickness = 6, color = 7, count = 8, style = 9, styleObject = new DimensionStyle() };
+            data.point.X = data.point1.Y = data.point2.Z = data.point3.X = data.scale.Y = 1;
+            ArrayList points = data.points;
+            points.Add(new ArrayList());
+            data.Clear();
+            Assert.Null(data.text);
+            Assert.Null(data.styleObject);
+            Assert.All(new[] { data.height, data.rotation, data.radius, data.startAngle, data.endAngle, data.thickness }, v => Assert.Equal(0f, v));
+            Assert.All(new[] { data.color, data.count, data.style }, v => Assert.Equal(0, v));
+            Assert.All(new[] { data.point, data.point1, data.point2, data.point3, data.scale }, p => Assert.Equal(new[] { 0f, 0f, 0f }, new[] { p.X, p.Y, p.Z }));
+            Assert.Empty(data.points);
+            Assert.NotSame(points, data.points);
+        }
+
+        [Theory]
+        [InlineData(0, "0")]
+        [InlineData(1, "90")]
+        [InlineData(2, "135")]
+        [InlineData(3, "45")]
+        [InlineData(4, "0,90")]
+        [InlineData(5, "45,135")]
+        public void HatchStyleDrawsLinesFOffsetApartAtItsAngles(int style, string angles)
+        {
+            DXFExport demo = new DXFExport { fOffset = 5 };
+            demo.AddHatch(Hatch(style, 0, 0, 20, 0, 20, 20, 0, 20));
+            var lines = DxfFile.Entities(Save(demo));
+            Assert.All(lines, l => Assert.Equal("LINE", l.Type));
+            var found = lines.Select(l => (Math.Round(Math.Atan2(l.Number(21) - l.Number(20), l.Number(11) - l.Number(10)) * 180 / Math.PI) + 180) % 180).Distinct().OrderBy(a => a);
+            Assert.Equal(angles, string.Join(",", found));
+            // Horizontal lines at 0, 5, 10 and 15: the top edge is not crossed.
+            if (style == 0)
+                Assert.Equal(new double[] { 0, 5, 10, 15 }, lines.Select(l => l.Number(20)));
+        }
+
+        [Fact]
+        public void SolidAndDotHatchesAndHolesFollowTheEvenOddRule()
+        {
+            DXFExport demo = new DXFExport { fOffset = 10 };
+            DXFData data = Hatch(6, 0, 0, 30, 0, 30, 30, 0, 30);
+            data.points.Add(new ArrayList { new DXFPoint(10, 10, 0), new DXFPoint(20, 10, 0), new DXFPoint(20, 20, 0), new DXFPoint(10, 20, 0) });
+            data.count = 2;
+            demo.AddHatch(data);
+            data.style = 7;
+            demo.AddHatch(data);
+            data.style = 0;
+            demo.AddHatch(data);
+            var entities = DxfFile.Entities(Save(demo));
+            // Solid: two bands of one trapezoid around the hole and one band of two beside it.
+            Assert.Equal(4, entities.Count(e => e.Type == "SOLID"));
+            var dots = entities.Where(e => e.Type == "POINT").Select(e => e.Number(10) + "," + e.Number(20)).ToList();
+            Assert.Equal(new[] { "0,0", "10,0", "20,0", "30,0", "0,10", "10,10", "20,10", "30,10", "0,20", "10,20", "20,20", "30,20" }, dots);
+            var atTen = entities.Where(e => e.Type == "LINE" && e.Number(20) == 10).Select(e => e.Number(10) + "-" + e.Number(11));
+            Assert.Equal(new[] { "0-10", "20-30" }, atTen);
+        }
+
+        /// <summary>Job 13: point2's Z lifts a hatch, point3 turns its plane (arbitrary axis rule).</summary>
+        [Fact]
+        public void HatchElevationAndExtrusionPlaceItIn3D()
+        {
+            DXFExport demo = new DXFExport { fOffset = 10 };
+            DXFData data = Hatch(2, 0, 0, 100, 0, 0, 100);
+            data.point2 = new DXFPoint(0, 0, 100);
+            demo.AddHatch(data);
+            data.point3 = new DXFPoint(1, 0, 0);
+            demo.AddHatch(data);
+            data.style = 6;
+            data.point3 = new DXFPoint(0, 1, 0);
+            demo.AddHatch(data);
+            var entities = DxfFile.Entities(Save(demo));
+            var lines = entities.Where(e => e.Type == "LINE").ToList();
+            var lifted = lines.Where(l => l.Number(30) == 100 && l.Number(31) == 100).ToList();
+            var turned = lines.Where(l => l.Number(10) == 100 && l.Number(11) == 100).ToList();
+            Assert.Equal(lines.Count, lifted.Count + turned.Count);
+            Assert.NotEmpty(turned);
+            // In the plane whose normal is X, the boundary's X runs along world Y and its Y along Z.
+            Assert.All(turned, l => Assert.InRange(l.Number(20) + l.Number(30), 0, 100.0001));
+            var solid = entities.Single(e => e.Type == "SOLID");
+            Assert.Equal(new[] { "0", "1", "0", "100" }, new[] { solid[210], solid[220], solid[230], solid[30] });
         }
     }
 }
