@@ -262,13 +262,18 @@ namespace Meta
             return result;
         }
 
-        private DXFData Data(int colorRef, List<double[]> points)
+        private ArrayList Mapped(List<double[]> points)
         {
-            DXFData data = new DXFData { color = ToDxf(colorRef), count = points.Count };
             ArrayList list = new ArrayList();
             foreach (double[] p in points)
                 list.Add(Map(p));
-            data.points.Add(list);
+            return list;
+        }
+
+        private DXFData Data(int colorRef, List<double[]> points)
+        {
+            DXFData data = new DXFData { color = ToDxf(colorRef), count = points.Count };
+            data.points.Add(Mapped(points));
             return data;
         }
 
@@ -306,7 +311,7 @@ namespace Meta
                 return;
             DXFData data = new DXFData { color = ToDxf(state.Brush.Color), count = loops.Count, style = state.Brush.Hatch < 0 ? 6 : state.Brush.Hatch };
             foreach (List<double[]> loop in loops)
-                data.points.Add(Data(0, loop).points[0]);
+                data.points.Add(Mapped(loop));
             dxf.fOffset = (float)(8 * mm);
             dxf.AddHatch(data);
         }
