@@ -96,6 +96,9 @@ namespace Tests
                 // The circle of 30 pixels at (260, 150), Y up from the bottom of the client area.
                 var circle = entities.Single(e => e.Type == "CIRCLE");
                 Assert.Equal(new[] { 275 * mm, (form.ClientSize.Height - 165) * mm, 15 * mm }, new[] { circle.Number(10), circle.Number(20), circle.Number(40) }, new Tolerance(0.01));
+                // GDI+ sweeps 30 to 150 degrees clockwise on the screen: -150 to -30 with Y up.
+                var arc = entities.Single(e => e.Type == "ARC");
+                Assert.Equal(new[] { -150.0, -30.0 }, new[] { arc.Number(50), arc.Number(51) }, new Tolerance(0.5));
             }
         }
 

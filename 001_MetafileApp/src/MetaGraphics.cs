@@ -202,15 +202,16 @@ namespace Meta
         public void DrawArc(Pen pen, float x, float y, float width, float height, float startAngle, float sweepAngle)
         {
             Show(g => g.DrawArc(pen, x, y, width, height, startAngle, sweepAngle));
-            float cx = x + width / 2, cy = y + height / 2;
+            // The radial points lie on the rays at the true angles, beyond the ellipse.
+            float cx = x + width / 2, cy = y + height / 2, reach = width + height;
             double from = (sweepAngle >= 0 ? startAngle + sweepAngle : startAngle) * Math.PI / 180;
             double to = (sweepAngle >= 0 ? startAngle : startAngle + sweepAngle) * Math.PI / 180;
             Shape(pen, null, () =>
             {
                 int[] box = Box(x, y, width, height);
                 Record(45, box[0], box[1], box[2], box[3],
-                    Round(cx + (float)(width * Math.Cos(from))), Round(cy + (float)(height * Math.Sin(from))),
-                    Round(cx + (float)(width * Math.Cos(to))), Round(cy + (float)(height * Math.Sin(to))));
+                    Round(cx + (float)(reach * Math.Cos(from))), Round(cy + (float)(reach * Math.Sin(from))),
+                    Round(cx + (float)(reach * Math.Cos(to))), Round(cy + (float)(reach * Math.Sin(to))));
             });
         }
 
