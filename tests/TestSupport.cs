@@ -58,7 +58,7 @@ namespace Tests
                 else if (inside && code == 0 && value == "ENDSEC")
                     inside = false;
                 else if (inside && (code == 0 || (name == "HEADER" && code == 9)))
-                    records.Add(new DxfRecord { Type = code == 9 ? value : value });
+                    records.Add(new DxfRecord { Type = value });
                 else if (inside && records.Count > 0)
                     records[records.Count - 1].Groups.Add(new KeyValuePair<int, string>(code, value));
             }

@@ -100,12 +100,17 @@ namespace DXF
             return e;
         }
 
-        private static void Add(Entity e, int code, object value)
+        /// <summary>A group value as DXF text: numbers with up to six decimals.</summary>
+        private static string Format(object value)
         {
-            string text = value is float || value is double
+            return value is float || value is double
                 ? Convert.ToDouble(value).ToString("0.######", Invariant)
                 : Convert.ToString(value, Invariant);
-            e.Groups.Add(new KeyValuePair<int, string>(code, text));
+        }
+
+        private static void Add(Entity e, int code, object value)
+        {
+            e.Groups.Add(new KeyValuePair<int, string>(code, Format(value)));
         }
 
         private static void AddPoint(Entity e, int code, double x, double y, double z)
@@ -380,14 +385,7 @@ namespace DXF
             {
                 List<double> xs = Crossings(turned, y);
                 for (int i = 0; i + 1 < xs.Count; i += 2)
-                {
-                    if (angle == 0)
-                    {
-                        result.Add(new[] { xs[i], y, xs[i + 1], y });
-                        continue;
-                    }
                     result.Add(new[] { xs[i] * cos - y * sin, xs[i] * sin + y * cos, xs[i + 1] * cos - y * sin, xs[i + 1] * sin + y * cos });
-                }
             }
             return result;
         }
@@ -622,8 +620,7 @@ namespace DXF
 
         private void Write(int code, object value)
         {
-            string text = value is double ? ((double)value).ToString("0.######", Invariant) : Convert.ToString(value, Invariant);
-            output.Append(code.ToString().PadLeft(3)).Append("\r\n").Append(text).Append("\r\n");
+            output.Append(code.ToString().PadLeft(3)).Append("\r\n").Append(Format(value)).Append("\r\n");
         }
 
         private void WriteVariable(string name, int code, object value)
@@ -793,7 +790,7 @@ namespace DXF
                 Write(40, total);
                 foreach (float v in lt.Value)
                 {
-                    Write(49, (double)v);
+                    Write(49, v);
                     Write(74, 0);
                 }
             }
