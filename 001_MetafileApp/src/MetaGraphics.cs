@@ -263,7 +263,8 @@ namespace Meta
                         Record(61);
                 }
                 Record(60);
-                Record(64, minX, minY, maxX, maxY);
+                RectangleF bounds = copy.GetBounds();
+                Record(64, Round(bounds.Left), Round(bounds.Top), Round(bounds.Right), Round(bounds.Bottom));
             });
         }
 
