@@ -92,6 +92,33 @@ namespace Tests
             Assert.Empty(layout.Segments);
         }
 
+        /// <summary>Job 23: side lines of a file become numbered dimensions, written with their sheet into one page.</summary>
+        [Fact]
+        public void SideLinesOfAFileBecomeNumberedDimensionsInTheReport()
+        {
+            string path = Pattern(Square(10, 10, 100).Concat(Line(40, 20, 40, 50)).Concat(new object[] { 6, Strings.wm() })
+                .Concat(Line(20, 90, 80, 90)).Concat(new object[] { 6, Strings.wk() }).ToArray());
+            SheetLayout layout = DxfWriter.LoadOutline(path);
+            // The side lines move with the outline to the origin; the +1 side is flagged.
+            Assert.Equal(new double[] { 30, 10, 30, 40, 10, 80, 70, 80 }, layout.Segments.SelectMany(s => s));
+            Assert.Equal(new[] { false, true }, layout.Flags);
+            List<Dimension> dimensions = SheetWriter.BuildDimensions(layout, new List<double[]> { new double[] { 2, 30 }, new double[] { 1, 60 } });
+            // Numbered after sorting: the horizontal +1 line first.
+            Assert.Equal(new[] { 1, 2 }, dimensions.Select(d => d.Number));
+            Assert.Equal(new[] { true, false }, dimensions.Select(d => d.IsSolid));
+            Assert.Equal(new[] { 1.0, 2 }, dimensions.Select(d => d.Value));
+
+            Sheet sheet = new Sheet { Title = "Part", Width = layout.Width, Height = layout.Height, Outlines = layout.Loops, Dimensions = dimensions };
+            Sheet empty = new Sheet { Title = "Empty", Outlines = new List<List<double[]>>(), Dimensions = new List<Dimension>() };
+            string page = SheetWriter.WriteSheetFile(Folder, "Report", "report.html", new List<Sheet> { sheet, empty });
+            Assert.Equal(Path.Combine(Folder, "report.html"), page);
+            string html = File.ReadAllText(page);
+            Assert.StartsWith(Strings.acl() + Localizer.Language + Strings.acm(), html);
+            // With the placeholder table, each sheet's section template (abw) shows no arguments.
+            Assert.Equal(2, html.Split(new[] { Strings.abw() }, StringSplitOptions.None).Length - 1);
+            Assert.Equal(2, html.Split(new[] { "Report" }, StringSplitOptions.None).Length - 1);
+        }
+
         /// <summary>Rotation rewrites x/y pairs and arc angles; other types keep their end angle.</summary>
         [Fact]
         public void RotateRewritesPointPairsAndAngles()
@@ -153,23 +180,6 @@ namespace Tests
             layout.Segments.AddRange(new[] { new double[] { 0, 0, 10, 10 }, new double[] { 0, 10, 50, 10 }, new double[] { 20, 0, 20, 30 }, new double[] { 0, 40, 30, 40.02 } });
             layout.Flags.AddRange(new[] { false, true, false, true });
             return layout;
-        }
-
-        /// <summary>Job 23: dimensions are numbered and written with their sheet into one page.</summary>
-        [Fact]
-        public void ReportPageHoldsEachSheetAndDimension()
-        {
-            SheetLayout layout = Layout();
-            List<Dimension> dimensions = SheetWriter.BuildDimensions(layout, new List<double[]> { new double[] { 3, 50 } });
-            Sheet sheet = new Sheet { Title = "Part", Width = layout.Width, Height = layout.Height, Outlines = layout.Loops, Dimensions = dimensions };
-            Sheet empty = new Sheet { Title = "Empty", Outlines = new List<List<double[]>>(), Dimensions = new List<Dimension>() };
-            string path = SheetWriter.WriteSheetFile(Folder, "Report", "report.html", new List<Sheet> { sheet, empty });
-            Assert.Equal(Path.Combine(Folder, "report.html"), path);
-            string html = File.ReadAllText(path);
-            Assert.StartsWith(Strings.acl() + Localizer.Language + Strings.acm(), html);
-            // With the placeholder table, each sheet's section template (abw) shows no arguments.
-            Assert.Equal(2, html.Split(new[] { Strings.abw() }, StringSplitOptions.None).Length - 1);
-            Assert.Equal(2, html.Split(new[] { "Report" }, StringSplitOptions.None).Length - 1);
         }
 
         [Fact]

@@ -2,7 +2,8 @@
  * Placeholder stand-in for the hidden string table. The real table keeps the add-in's own texts
  * out of reach of a reader; it is not decoded here. Every member that the code calls exists and
  * returns its own name (vl() returns "vl"), so keys stay distinct and every job runs; where output
- * is built from these strings, the names appear in it.
+ * is built from these strings, the names appear in it. The six members that the code only compares
+ * with upper-cased text (wk, wl, wm, wn, wo, ws) return their names in upper case (wk() returns "WK").
  */
 namespace Licensing
 {
@@ -946,15 +947,15 @@ namespace Licensing
         public static string wh() { return "wh"; }
         public static string wi() { return "wi"; }
         public static string wj() { return "wj"; }
-        public static string wk() { return "wk"; }
-        public static string wl() { return "wl"; }
-        public static string wm() { return "wm"; }
-        public static string wn() { return "wn"; }
-        public static string wo() { return "wo"; }
+        public static string wk() { return "WK"; }
+        public static string wl() { return "WL"; }
+        public static string wm() { return "WM"; }
+        public static string wn() { return "WN"; }
+        public static string wo() { return "WO"; }
         public static string wp() { return "wp"; }
         public static string wq() { return "wq"; }
         public static string wr() { return "wr"; }
-        public static string ws() { return "ws"; }
+        public static string ws() { return "WS"; }
         public static string wt() { return "wt"; }
         public static string wu() { return "wu"; }
         public static string wv() { return "wv"; }
