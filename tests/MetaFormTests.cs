@@ -219,35 +219,115 @@ namespace Tests
             }
         }
 
+        /// <summary>
+        /// An EMF file of the given records, between a header that frames 0 to 99 pixels of a
+        /// 100 x 100 pixel, 26 x 26 mm device and the EOF record.
+        /// </summary>
+        private string Emf(string name, Action<BinaryWriter> records)
+        {
+            MemoryStream stream = new MemoryStream();
+            BinaryWriter w = new BinaryWriter(stream);
+            w.Write(1);
+            w.Write(88);
+            foreach (int v in new[] { 0, 0, 99, 99, 0, 0, 2000, 2000, 0x464D4520, 0x10000, 0, 3, 1, 0, 0, 0, 100, 100, 26, 26 })
+                w.Write(v);
+            records(w);
+            foreach (int v in new[] { 14, 20, 0, 16, 20 })
+                w.Write(v);
+            string emf = Path.Combine(Folder, name);
+            File.WriteAllBytes(emf, stream.ToArray());
+            return emf;
+        }
+
+        /// <summary>The vertices of the polylines that converting the file wrote, as x, y pairs in pixels.</summary>
+        private static List<double> Converted(DemoForm form, string emf)
+        {
+            MetaForm.Splitting(emf, form.Handle, false);
+            double mm = 25.4 / Dpi(form);
+            return DxfFile.Entities(Path.ChangeExtension(emf, ".dxf")).Where(e => e.Type == "VERTEX")
+                .SelectMany(v => new[] { v.Number(10) / mm, v.Number(20) / mm }).ToList();
+        }
+
         /// <summary>The reader also takes the 16-bit polyline record that other programs write.</summary>
         [Fact]
         public void SixteenBitPolylineFromAnotherProgramConverts()
         {
             using (DemoForm form = Shown())
             {
-                MemoryStream stream = new MemoryStream();
-                BinaryWriter w = new BinaryWriter(stream);
-                w.Write(1);
-                w.Write(88);
-                foreach (int v in new[] { 0, 0, 99, 99, 0, 0, 2000, 2000, 0x464D4520, 0x10000, 0, 3, 1, 0, 0, 0, 100, 100, 26, 26 })
-                    w.Write(v);
-                w.Write(87);
-                w.Write(40);
-                foreach (int v in new[] { 0, 0, 99, 99, 3 })
-                    w.Write(v);
-                foreach (short v in new short[] { 0, 99, 99, 99, 99, 0 })
-                    w.Write(v);
-                w.Write(14);
-                w.Write(20);
-                foreach (int v in new[] { 0, 16, 20 })
-                    w.Write(v);
-                string emf = Path.Combine(Folder, "other.emf");
-                File.WriteAllBytes(emf, stream.ToArray());
-                MetaForm.Splitting(emf, form.Handle, false);
+                string emf = Emf("other.emf", w =>
+                {
+                    w.Write(87);
+                    w.Write(40);
+                    foreach (int v in new[] { 0, 0, 99, 99, 3 })
+                        w.Write(v);
+                    foreach (short v in new short[] { 0, 99, 99, 99, 99, 0 })
+                        w.Write(v);
+                });
+                Assert.Equal(new double[] { 0, 0, 99, 0, 99, 99 }, Converted(form, emf), new Tolerance(0.01));
+            }
+        }
+
+        /// <summary>
+        /// Logical units of MM_ANISOTROPIC go through the window and the viewport to pixels; the
+        /// state that SAVEDC keeps comes back with RESTOREDC. A PS_NULL pen draws no line.
+        /// </summary>
+        [Fact]
+        public void AnisotropicMappingPlacesShapesInPixels()
+        {
+            using (DemoForm form = Shown())
+            {
+                string emf = Emf("mapped.emf", w =>
+                {
+                    // SAVEDC; SETMAPMODE 8; window origin (500, 500), extent (1000, 2000); viewport origin (10, 10), extent (100, 100).
+                    foreach (int v in new[] { 33, 8, 17, 12, 8, 10, 16, 500, 500, 9, 16, 1000, 2000, 12, 16, 10, 10, 11, 16, 100, 100 })
+                        w.Write(v);
+                    // RECTANGLE (500, 500) to (1000, 1500): pixels (10, 10) to (60, 60).
+                    foreach (int v in new[] { 43, 24, 500, 500, 1000, 1500 })
+                        w.Write(v);
+                    // RESTOREDC -1, then a rectangle in pixels again; one more with a PS_NULL pen has no outline.
+                    foreach (int v in new[] { 34, 12, -1, 43, 24, 20, 30, 40, 50, 38, 28, 1, 5, 0, 0, 255, 37, 12, 1, 43, 24, 70, 70, 90, 90 })
+                        w.Write(v);
+                });
+                // Y up from the bottom of the bounds (99).
+                Assert.Equal(new double[] { 10, 39, 60, 39, 60, 89, 10, 89, 20, 49, 40, 49, 40, 69, 20, 69 }, Converted(form, emf), new Tolerance(0.01));
+            }
+        }
+
+        /// <summary>
+        /// A fixed mode maps its unit through the header's device size, Y up, and GDI's default
+        /// mode still sweeps an arc counter-clockwise on the screen; a world transform multiplied
+        /// on the left acts before the current one.
+        /// </summary>
+        [Fact]
+        public void FixedModesAndWorldTransformsMapLikeGdi()
+        {
+            using (DemoForm form = Shown())
+            {
+                string emf = Emf("fixed.emf", w =>
+                {
+                    // MM_LOMETRIC (0.1 mm; 100 pixels are 26 mm): RECTANGLE (0, 0) to (260, -130), then
+                    // ARC in the box (0, 0) to (260, -260) from its right (260, -130) to its top (130, 0).
+                    foreach (int v in new[] { 17, 12, 2, 43, 24, 0, 0, 260, -130, 45, 40, 0, 0, 260, -260, 260, -130, 130, 0 })
+                        w.Write(v);
+                    // MM_TEXT; the world scaled by 2, then a shift of 10 on the left; a line from (0, 0) to (5, 0).
+                    foreach (int v in new[] { 17, 12, 1, 35, 32 })
+                        w.Write(v);
+                    foreach (float f in new float[] { 2, 0, 0, 2, 0, 0 })
+                        w.Write(f);
+                    w.Write(36);
+                    w.Write(36);
+                    foreach (float f in new float[] { 1, 0, 0, 1, 10, 0 })
+                        w.Write(f);
+                    foreach (int v in new[] { 2, 27, 16, 0, 0, 54, 16, 5, 0 })
+                        w.Write(v);
+                });
+                Assert.Equal(new double[] { 0, 49, 100, 49, 100, 99, 0, 99 }, Converted(form, emf), new Tolerance(0.01));
                 var entities = DxfFile.Entities(Path.ChangeExtension(emf, ".dxf"));
                 double mm = 25.4 / Dpi(form);
-                var vertices = entities.Where(e => e.Type == "VERTEX").ToList();
-                Assert.Equal(new[] { 0, 0, 99 * mm, 0, 99 * mm, 99 * mm }, vertices.SelectMany(v => new[] { v.Number(10), v.Number(20) }), new Tolerance(0.01));
+                var arc = entities.Single(e => e.Type == "ARC");
+                Assert.Equal(new[] { 50, 49, 50, 0, 90.0 }, new[] { arc.Number(10) / mm, arc.Number(20) / mm, arc.Number(40) / mm, arc.Number(50), arc.Number(51) }, new Tolerance(0.01));
+                var line = entities.Single(e => e.Type == "LINE");
+                Assert.Equal(new[] { 20, 30.0 }, new[] { line.Number(10) / mm, line.Number(11) / mm }, new Tolerance(0.01));
             }
         }
     }

@@ -384,8 +384,7 @@ namespace MetafileApp
 			mf1.mfGraph.DrawRectangle(new Pen(Color.Red,1),200,70,50,50);
 			mf1.mfGraph.FillRectangle(Brushes.Yellow,220,75,25,25);
 			mf1.mfGraph.DrawLine(new Pen(Color.Blue,1),180,90,260,90);
-			// The hatch background takes the form's BackColor. this would be null when
-			// the application is not in the foreground, or just after a dialog closes under Mono.
+			// The hatch background takes the form's BackColor.
 			Brush h=new HatchBrush(HatchStyle.ForwardDiagonal,Color.Green,this.BackColor);
 			mf1.mfGraph.FillRectangle(h,270,70,60,60);
 			h=new HatchBrush(HatchStyle.ForwardDiagonal,Color.Green,this.BackColor);

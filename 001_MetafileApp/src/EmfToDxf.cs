@@ -1,8 +1,9 @@
 /*
  * Reads EMF records and turns what they draw into DXF entities: lines, polylines, rectangles,
- * circles and arcs (ellipses as polylines), béziers, text, and solid or hatched fills. Pixels
- * become millimetres at the given resolution, with Y pointing up from the bottom of the bounds;
- * a shape is kept when its box meets the bounds.
+ * circles and arcs (ellipses as polylines), béziers, text, and solid or hatched fills. Logical
+ * coordinates go through the world transform and the map mode to device pixels as GDI maps them;
+ * pixels become millimetres at the given resolution, with Y pointing up from the bottom of the
+ * bounds; a shape is kept when its box meets the bounds.
  */
 using System;
 using System.Collections;
@@ -27,6 +28,13 @@ namespace Meta
             public Font Font = new Font { Height = 16 };
             public int TextColor, TextAlign;
             public double[] Position = { 0, 0 };
+            /// <summary>
+            /// The map mode, the window and the viewport as {origin x, origin y, extent x, extent y}
+            /// and the world transform as {m11, m12, m21, m22, dx, dy}; arrays are replaced, never
+            /// changed, so saved copies keep their own.
+            /// </summary>
+            public int MapMode = 1;
+            public double[] Window = { 0, 0, 1, 1 }, Viewport = { 0, 0, 1, 1 }, World = { 1, 0, 0, 1, 0, 0 };
 
             public State Copy()
             {
@@ -37,6 +45,10 @@ namespace Meta
         private readonly byte[] bytes;
         private readonly Rectangle bounds;
         private readonly double mm;
+        /// <summary>The reference device's size in pixels and in millimetres, from the header.</summary>
+        private readonly int[] device, millimetres;
+        /// <summary>Whether a world transform was set, which GDI allows in GM_ADVANCED only.</summary>
+        private bool advanced;
         private readonly DXFExport dxf = new DXFExport();
         private readonly Dictionary<int, object> objects = new Dictionary<int, object>();
         private readonly Stack<State> saved = new Stack<State>();
@@ -51,6 +63,8 @@ namespace Meta
             this.bytes = bytes;
             this.bounds = bounds;
             mm = 25.4 / dpi;
+            device = new[] { Int(72), Int(76) };
+            millimetres = new[] { Int(80), Int(84) };
         }
 
         private int Int(int offset)
@@ -58,16 +72,89 @@ namespace Meta
             return BitConverter.ToInt32(bytes, offset);
         }
 
-        /// <summary>The points of a polyline-type record; 16-bit ones hold two shorts a point.</summary>
+        /// <summary>The points of a polyline-type record in device pixels; 16-bit ones hold two shorts a point.</summary>
         private List<double[]> Points(int offset, bool small)
         {
             int count = Int(offset + 24);
             List<double[]> points = new List<double[]>();
             for (int i = 0; i < count; i++)
                 points.Add(small
-                    ? new double[] { BitConverter.ToInt16(bytes, offset + 28 + 4 * i), BitConverter.ToInt16(bytes, offset + 30 + 4 * i) }
-                    : new double[] { Int(offset + 28 + 8 * i), Int(offset + 32 + 8 * i) });
+                    ? Device(BitConverter.ToInt16(bytes, offset + 28 + 4 * i), BitConverter.ToInt16(bytes, offset + 30 + 4 * i))
+                    : Device(Int(offset + 28 + 8 * i), Int(offset + 32 + 8 * i)));
             return points;
+        }
+
+        /// <summary>
+        /// A logical point in device pixels: the world transform, then the window-to-viewport
+        /// mapping. The isotropic mode shrinks the larger of its two scales, measured in
+        /// millimetres, to the smaller.
+        /// </summary>
+        private double[] Device(double x, double y)
+        {
+            double[] w = state.World, window = state.Window, viewport = state.Viewport;
+            double worldX = x * w[0] + y * w[2] + w[4], worldY = x * w[1] + y * w[3] + w[5];
+            double scaleX = viewport[2] / window[2], scaleY = viewport[3] / window[3];
+            if (state.MapMode == 7)
+            {
+                double across = Math.Abs(scaleX) * millimetres[0] / device[0], down = Math.Abs(scaleY) * millimetres[1] / device[1];
+                if (across > down)
+                    scaleX *= down / across;
+                else
+                    scaleY *= across / down;
+            }
+            return new[] { (worldX - window[0]) * scaleX + viewport[0], (worldY - window[1]) * scaleY + viewport[1] };
+        }
+
+        /// <summary>
+        /// MM_TEXT maps one unit to a pixel; the fixed modes (0.1 mm, 0.01 mm, 0.01 inch, 0.001 inch,
+        /// twips) map their unit through the reference device, Y up, and MM_ISOTROPIC starts as
+        /// 0.1 mm; MM_ANISOTROPIC keeps the extents it finds. The origins stay.
+        /// </summary>
+        private void SetMapMode(int mode)
+        {
+            double[] unitsPerMm = { 1, 10, 100, 100 / 25.4, 1000 / 25.4, 1440 / 25.4, 10 };
+            state.MapMode = mode;
+            if (mode == 1)
+            {
+                SetPair(true, 2, 1, 1);
+                SetPair(false, 2, 1, 1);
+            }
+            else if (mode >= 2 && mode <= 7)
+            {
+                SetPair(true, 2, millimetres[0] * unitsPerMm[mode - 1], millimetres[1] * unitsPerMm[mode - 1]);
+                SetPair(false, 2, device[0], -device[1]);
+            }
+        }
+
+        /// <summary>Sets the origin (index 0) or the extent (index 2) of the window or the viewport.</summary>
+        private void SetPair(bool window, int index, double x, double y)
+        {
+            double[] values = (double[])(window ? state.Window : state.Viewport).Clone();
+            values[index] = x;
+            values[index + 1] = y;
+            if (window)
+                state.Window = values;
+            else
+                state.Viewport = values;
+        }
+
+        private double[] Transform(int offset)
+        {
+            double[] xform = new double[6];
+            for (int i = 0; i < 6; i++)
+                xform[i] = BitConverter.ToSingle(bytes, offset + 4 * i);
+            return xform;
+        }
+
+        /// <summary>The transform a then b, each {m11, m12, m21, m22, dx, dy} acting on row vectors.</summary>
+        private static double[] Multiply(double[] a, double[] b)
+        {
+            return new[]
+            {
+                a[0] * b[0] + a[1] * b[2], a[0] * b[1] + a[1] * b[3],
+                a[2] * b[0] + a[3] * b[2], a[2] * b[1] + a[3] * b[3],
+                a[4] * b[0] + a[5] * b[2] + b[4], a[4] * b[1] + a[5] * b[3] + b[5]
+            };
         }
 
         public void Save(string dxfFileName)
@@ -106,7 +193,7 @@ namespace Meta
                     state.Position = run[run.Count - 1];
                     break;
                 case 27: // MOVETOEX
-                    state.Position = new double[] { Int(p), Int(p + 4) };
+                    state.Position = Device(Int(p), Int(p + 4));
                     if (figures != null)
                     {
                         figures.Add(new List<double[]> { state.Position });
@@ -114,7 +201,7 @@ namespace Meta
                     }
                     break;
                 case 54: // LINETO
-                    double[] to = { Int(p), Int(p + 4) };
+                    double[] to = Device(Int(p), Int(p + 4));
                     if (figures != null)
                         Extend(new List<double[]> { to }, false);
                     else
@@ -150,14 +237,30 @@ namespace Meta
                     Ellipse(Int(p), Int(p + 4), Int(p + 8), Int(p + 12), new double[] { Int(p + 16), Int(p + 20), Int(p + 24), Int(p + 28) });
                     break;
                 case 84: Text(offset); break;
-                case 38: objects[Int(p)] = new Pen { Color = Int(p + 16) }; break;
-                case 95: objects[Int(p)] = new Pen { Color = Int(p + 32) }; break;
+                // A pen of style PS_NULL (5) draws nothing: its colour is -1.
+                case 38: objects[Int(p)] = new Pen { Color = (Int(p + 4) & 0xF) == 5 ? -1 : Int(p + 16) }; break;
+                case 95: objects[Int(p)] = new Pen { Color = (Int(p + 20) & 0xF) == 5 ? -1 : Int(p + 32) }; break;
                 case 39: objects[Int(p)] = new Brush { Color = Int(p + 8), Hatch = Int(p + 4) == 2 ? Int(p + 12) : (Int(p + 4) == 1 ? -2 : -1) }; break;
                 case 82: objects[Int(p)] = new Font { Height = Math.Abs(Int(p + 4)), Escapement = Int(p + 12) }; break;
                 case 40: objects.Remove(Int(p)); break;
                 case 37: Select((uint)Int(p)); break;
                 case 24: state.TextColor = Int(p); break;
                 case 22: state.TextAlign = Int(p); break;
+                case 17: SetMapMode(Int(p)); break;
+                case 9: case 11: // SETWINDOWEXTEX, SETVIEWPORTEXTEX: only MM_ISOTROPIC and MM_ANISOTROPIC take extents
+                    if (state.MapMode >= 7)
+                        SetPair(type == 9, 2, Int(p), Int(p + 4));
+                    break;
+                case 10: case 12: SetPair(type == 10, 0, Int(p), Int(p + 4)); break; // SETWINDOWORGEX, SETVIEWPORTORGEX
+                case 35: state.World = Transform(p); advanced = true; break;
+                case 36: // MODIFYWORLDTRANSFORM: identity, the given one before the current, after it, or instead
+                    int mode = Int(p + 24);
+                    advanced = true;
+                    if (mode >= 1 && mode <= 4)
+                        state.World = mode == 1 ? new double[] { 1, 0, 0, 1, 0, 0 }
+                            : mode == 2 ? Multiply(Transform(p), state.World)
+                            : mode == 3 ? Multiply(state.World, Transform(p)) : Transform(p);
+                    break;
                 case 33: saved.Push(state.Copy()); break;
                 case 34: // RESTOREDC, relative to the top of the saved states
                     for (int n = -Int(p); n > 0 && saved.Count > 0; n--)
@@ -187,7 +290,7 @@ namespace Meta
             else if (objects.TryGetValue((int)handle, out o))
             {
                 if (o is Pen)
-                    state.Pen = (Pen)o;
+                    state.Pen = ((Pen)o).Color < 0 ? null : (Pen)o;
                 else if (o is Brush)
                     state.Brush = ((Brush)o).Hatch == -2 ? null : (Brush)o;
                 else
@@ -318,12 +421,15 @@ namespace Meta
 
         private void Rectangle(int left, int top, int right, int bottom)
         {
-            List<double[]> corners = new List<double[]>
-            {
-                new double[] { left, top }, new double[] { right, top }, new double[] { right, bottom }, new double[] { left, bottom }
-            };
+            List<double[]> corners = new List<double[]> { Device(left, top), Device(right, top), Device(right, bottom), Device(left, bottom) };
             if (!Inside(corners))
                 return;
+            // A world transform that turns or shears the rectangle makes it a polygon.
+            if (corners[0][1] != corners[1][1] || corners[0][0] != corners[3][0])
+            {
+                Draw(corners, true, false);
+                return;
+            }
             Fill(new List<List<double[]>> { corners });
             if (state.Pen == null)
                 return;
@@ -332,21 +438,36 @@ namespace Meta
         }
 
         /// <summary>
-        /// An ellipse in its box, or with radials {x1, y1, x2, y2} the arc that GDI draws
-        /// counter-clockwise from the first radial to the second; circles stay circles and arcs.
+        /// An ellipse in its logical box, or with radials {x1, y1, x2, y2} the arc that GDI draws
+        /// counter-clockwise on the device from the first radial to the second; what is a circle
+        /// on the device stays a circle or an arc.
         /// </summary>
         private void Ellipse(int left, int top, int right, int bottom, double[] radials)
         {
-            double cx = (left + right) / 2.0, cy = (top + bottom) / 2.0, rx = (right - left) / 2.0, ry = (bottom - top) / 2.0;
-            List<double[]> box = new List<double[]> { new double[] { left, top }, new double[] { right, bottom } };
+            // Where Y points up, the box's top lies above its bottom in logical units.
+            double cx = (left + right) / 2.0, cy = (top + bottom) / 2.0, rx = Math.Abs(right - left) / 2.0, ry = Math.Abs(bottom - top) / 2.0;
+            List<double[]> box = new List<double[]> { Device(left, top), Device(right, top), Device(right, bottom), Device(left, bottom) };
             if (rx <= 0 || ry <= 0 || !Inside(box))
                 return;
+            // The centre and the half axes to the right and up, on the device. Where the mapping
+            // mirrors them, a rising angle turns clockwise there. GDI's GM_COMPATIBLE draws
+            // counter-clockwise on the device, so the arc then runs from the second radial;
+            // GM_ADVANCED draws counter-clockwise in logical units.
+            double[] centre = Device(cx, cy), side = Device(cx + rx, cy), up = Device(cx, cy - ry);
+            double[] u = { side[0] - centre[0], side[1] - centre[1] }, w = { up[0] - centre[0], up[1] - centre[1] };
+            bool mirrored = u[0] * w[1] - u[1] * w[0] > 0;
             // Angles with Y up, so counter-clockwise on the screen is counter-clockwise here.
             double start = 0, end = 360;
             if (radials != null)
             {
                 start = Math.Atan2((cy - radials[1]) / ry, (radials[0] - cx) / rx) * 180 / Math.PI;
                 end = Math.Atan2((cy - radials[3]) / ry, (radials[2] - cx) / rx) * 180 / Math.PI;
+                if (mirrored && !advanced)
+                {
+                    double first = start;
+                    start = end;
+                    end = first;
+                }
                 if (end <= start)
                     end += 360;
             }
@@ -355,18 +476,25 @@ namespace Meta
             for (int i = 0; i <= steps; i++)
             {
                 double a = (start + (end - start) * i / steps) * Math.PI / 180;
-                outline.Add(new[] { cx + rx * Math.Cos(a), cy - ry * Math.Sin(a) });
+                outline.Add(new[] { centre[0] + u[0] * Math.Cos(a) + w[0] * Math.Sin(a), centre[1] + u[1] * Math.Cos(a) + w[1] * Math.Sin(a) });
             }
             if (radials == null)
                 Fill(new List<List<double[]>> { outline });
             if (state.Pen == null)
                 return;
-            if (Math.Abs(rx - ry) >= 0.5)
+            // A circle on the device: the up axis is the right one turned a quarter.
+            int turn = mirrored ? -1 : 1;
+            if (Math.Abs(w[0] - turn * u[1]) + Math.Abs(w[1] + turn * u[0]) >= 0.5)
             {
                 Draw(outline, false, false);
                 return;
             }
-            DXFData data = new DXFData { color = ToDxf(state.Pen.Color), point = Map(new[] { cx, cy }), radius = (float)(rx * mm), startAngle = (float)start, endAngle = (float)end };
+            double tilt = Math.Atan2(-u[1], u[0]) * 180 / Math.PI;
+            DXFData data = new DXFData
+            {
+                color = ToDxf(state.Pen.Color), point = Map(centre), radius = (float)(Math.Sqrt(u[0] * u[0] + u[1] * u[1]) * mm),
+                startAngle = (float)(tilt + (mirrored ? -end : start)), endAngle = (float)(tilt + (mirrored ? -start : end))
+            };
             if (radials == null)
                 dxf.AddCircle(data);
             else
@@ -377,15 +505,16 @@ namespace Meta
         {
             int x = Int(offset + 36), y = Int(offset + 40), count = Int(offset + 44);
             string text = Encoding.Unicode.GetString(bytes, offset + Int(offset + 48), 2 * count);
-            double height = state.Font.Height;
+            double[] at = Device(x, y), top = Device(x, y + state.Font.Height);
+            double height = Math.Sqrt((top[0] - at[0]) * (top[0] - at[0]) + (top[1] - at[1]) * (top[1] - at[1]));
             // The reference point is the top left corner unless the alignment says baseline (24)
             // or bottom (8); the baseline lies about four fifths down the character cell.
-            double baseline = (state.TextAlign & 24) == 24 ? y : ((state.TextAlign & 8) != 0 ? y - 0.2 * height : y + 0.8 * height);
-            if (!Inside(new List<double[]> { new double[] { x, y } }))
+            double baseline = (state.TextAlign & 24) == 24 ? at[1] : ((state.TextAlign & 8) != 0 ? at[1] - 0.2 * height : at[1] + 0.8 * height);
+            if (!Inside(new List<double[]> { at }))
                 return;
             DXFData data = new DXFData
             {
-                color = ToDxf(state.TextColor), text = text, point = Map(new double[] { x, baseline }),
+                color = ToDxf(state.TextColor), text = text, point = Map(new double[] { at[0], baseline }),
                 height = (float)(0.7 * height * mm), rotation = state.Font.Escapement / 10f
             };
             dxf.AddText(data);
