@@ -419,9 +419,15 @@ namespace Meta
             dxf.AddHatch(data);
         }
 
+        /// <summary>The corners of a logical box in device pixels: top left, top right, bottom right, bottom left.</summary>
+        private List<double[]> Corners(int left, int top, int right, int bottom)
+        {
+            return new List<double[]> { Device(left, top), Device(right, top), Device(right, bottom), Device(left, bottom) };
+        }
+
         private void Rectangle(int left, int top, int right, int bottom)
         {
-            List<double[]> corners = new List<double[]> { Device(left, top), Device(right, top), Device(right, bottom), Device(left, bottom) };
+            List<double[]> corners = Corners(left, top, right, bottom);
             if (!Inside(corners))
                 return;
             // A world transform that turns or shears the rectangle makes it a polygon.
@@ -446,7 +452,7 @@ namespace Meta
         {
             // Where Y points up, the box's top lies above its bottom in logical units.
             double cx = (left + right) / 2.0, cy = (top + bottom) / 2.0, rx = Math.Abs(right - left) / 2.0, ry = Math.Abs(bottom - top) / 2.0;
-            List<double[]> box = new List<double[]> { Device(left, top), Device(right, top), Device(right, bottom), Device(left, bottom) };
+            List<double[]> box = Corners(left, top, right, bottom);
             if (rx <= 0 || ry <= 0 || !Inside(box))
                 return;
             // The centre and the half axes to the right and up, on the device. Where the mapping
