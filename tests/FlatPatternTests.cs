@@ -169,6 +169,8 @@ namespace Tests
             var tall = wide.Select(p => new[] { p[1], p[0] }).ToList();
             Assert.Equal(Math.PI / 2, DxfWriter.MinAreaRotation(tall), 9);
             Assert.Equal(0, DxfWriter.MinAreaRotation(new List<double[]> { new double[] { 0, 0 }, new double[] { 1, 1 }, new double[] { 2, 2 } }));
+            // An outline with no loops gives no points, and no rotation.
+            Assert.Equal(0, DxfWriter.MinAreaRotation(new List<double[]>()));
         }
     }
 

@@ -1038,8 +1038,9 @@ namespace Licensing
                     hull.Add(point);
                 }
                 // Each pass ends on the point where the next pass begins, so that point is removed
-                // to avoid listing it twice; the finished hull runs counter-clockwise.
-                hull.RemoveAt(hull.Count - 1);
+                // to avoid listing it twice; the finished hull runs counter-clockwise. With no
+                // points there is nothing to remove, and the hull stays empty.
+                if (hull.Count > 0) hull.RemoveAt(hull.Count - 1);
                 sorted.Reverse();
             }
 
