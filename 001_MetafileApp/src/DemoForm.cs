@@ -743,6 +743,7 @@ namespace MetafileApp
 			mf.mfGraph.DrawPath(new Pen(Color.Red,2),gp);
 			mf.mfGraph.Dispose();
 			mf.SaveFromStream(dlgSave.FileName);	
+			mf.Free();
 		}
 
 		private void button2_Click(object sender, System.EventArgs e)
@@ -796,6 +797,7 @@ namespace MetafileApp
 			mf.mfGraph.DrawPath(new Pen(Color.Red,2),gp);
 			mf.mfGraph.Dispose();
 			mf.SaveFromStream(dlgSave.FileName);	
+			mf.Free();
 		}
 
 		private void button3_Click(object sender, System.EventArgs e)
