@@ -7,9 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Net.Http;
-using System.Security.Cryptography;
-using System.Windows.Forms;
 using SolidWorks.Interop.sldworks;
 
 namespace Licensing
@@ -45,12 +42,12 @@ namespace Licensing
       this.points = new List<double[]>();
       // Vertices and circle centres are gathered here first, so they all pass through the single
       // conversion loop below.
-      List<double[]> doubleArrayList = new List<double[]>();
+      List<double[]> rawPoints = new List<double[]>();
       object[] vertices = this.Body.GetVertices() as object[];
       if (vertices != null)
       {
         foreach (object obj in vertices)
-          doubleArrayList.Add((double[]) ((IVertex) obj).GetPoint());
+          rawPoints.Add((double[]) ((IVertex) obj).GetPoint());
       }
       object[] edges = this.Body.GetEdges() as object[];
       if (edges != null)
@@ -63,7 +60,7 @@ namespace Licensing
           if (curve.IsCircle())
           {
             double[] circleParams = (double[]) curve.CircleParams;
-            doubleArrayList.Add(new double[3]
+            rawPoints.Add(new double[3]
             {
               circleParams[0],
               circleParams[1],
@@ -72,15 +69,15 @@ namespace Licensing
           }
         }
       }
-      foreach (double[] numArray1 in doubleArrayList)
+      foreach (double[] rawPoint in rawPoints)
       {
-        double num1 = numArray1[0] - this.Origin[0];
-        double num2 = numArray1[1] - this.Origin[1];
-        double num3 = numArray1[2] - this.Origin[2];
-        double[] numArray2 = new double[3];
+        double dx = rawPoint[0] - this.Origin[0];
+        double dy = rawPoint[1] - this.Origin[1];
+        double dz = rawPoint[2] - this.Origin[2];
+        double[] converted = new double[3];
         for (int index = 0; index < 3; ++index)
-          numArray2[index] = (num1 * this.Transform[0, index] + num2 * this.Transform[1, index] + num3 * this.Transform[2, index]) * 1000.0;
-        this.points.Add(numArray2);
+          converted[index] = (dx * this.Transform[0, index] + dy * this.Transform[1, index] + dz * this.Transform[2, index]) * 1000.0;
+        this.points.Add(converted);
       }
       return this.points;
         }
