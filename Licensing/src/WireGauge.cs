@@ -83,7 +83,7 @@ namespace Licensing
             {
                 table = GalvanizedSteelGauges;
                 // firstGauge is the gauge number of table[0]; for this table index 0 is gauge 8.
-                firstGauge = 8;
+                firstGauge = FirstGalvanizedSteelGauge;
                 return;
             }
             if (name.Contains(Strings.adk())
@@ -96,7 +96,7 @@ namespace Licensing
                 || name.Contains(Strings.adr()))
             {
                 table = StainlessSteelGauges;
-                firstGauge = 3;
+                firstGauge = FirstStainlessSteelGauge;
                 return;
             }
             if (name.Contains(Strings.ads())
@@ -116,11 +116,11 @@ namespace Licensing
                 || name.Contains(Strings.aeg()))
             {
                 table = AluminumGauges;
-                firstGauge = 3;
+                firstGauge = FirstAluminumGauge;
                 return;
             }
             table = StandardSteelGauges;
-            firstGauge = 3;
+            firstGauge = FirstStandardSteelGauge;
         }
 
         public static int FindGaugeNumber(double thickness, string material)
