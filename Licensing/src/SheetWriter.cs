@@ -221,7 +221,7 @@ namespace Licensing
             // dirY), reaching 0.35 gap to each side; the direction must be a unit vector. With gap
             // 5.4, tip (100, 50) and direction (1, 0), the base corners are (94.6, 51.89) and
             // (94.6, 48.11).
-            Action<double, double, double, double> drawLine = (tipX, tipY, dirX, dirY) =>
+            Action<double, double, double, double> drawArrow = (tipX, tipY, dirX, dirY) =>
             {
                 double baseX = tipX - dirX * gap;
                 double baseY = tipY - dirY * gap;
@@ -252,8 +252,8 @@ namespace Licensing
                 // the line runs two gaps past each end.
                 if (length >= arrLen * gap)
                 {
-                    drawLine(x1, y1, -ux, -uy);
-                    drawLine(x2, y2, ux, uy);
+                    drawArrow(x1, y1, -ux, -uy);
+                    drawArrow(x2, y2, ux, uy);
                     output.AppendFormat(
                         Invariant,
                         Strings.bkh(),
@@ -261,8 +261,8 @@ namespace Licensing
                 }
                 else
                 {
-                    drawLine(x1, y1, ux, uy);
-                    drawLine(x2, y2, -ux, -uy);
+                    drawArrow(x1, y1, ux, uy);
+                    drawArrow(x2, y2, -ux, -uy);
                     output.AppendFormat(
                         Invariant,
                         Strings.bkh(),
@@ -491,7 +491,7 @@ namespace Licensing
             // The page joins the language code, a localized heading with the escaped title twice,
             // a time stamp from DateTime.Now, the unit note, legend captions and all sections. SVG
             // and row markup are inserted as built, without EscapeHtml.
-            string html = Strings.acl() + Localizer.Language + Strings.acm() + EscapeHtml(Localizer.Localize(Strings.acn())) + Strings.zz() + EscapeHtml(title) + Strings.aco() + EscapeHtml(Localizer.Localize(Strings.acn())) + Strings.zz() + EscapeHtml(title) + Strings.acp() + EscapeHtml(Localizer.FormatLocalized(Strings.aaa(), new object[] { DateTime.Now.ToString(Strings.aab()) })) + Strings.acq() + EscapeHtml(Localizer.FormatLocalized(Strings.acr(), new object[] { UnitHelper.UnitLabel() })) + Strings.acs() + EscapeHtml(Localizer.Localize(Strings.act())) + Strings.acu() + EscapeHtml(Localizer.Localize(Strings.abs())) + Strings.acv() + EscapeHtml(Localizer.Localize(Strings.acw())) + Strings.acx() + EscapeHtml(Localizer.Localize(Strings.abr())) + Strings.acv() + EscapeHtml(Localizer.Localize(Strings.acy())) + Strings.acz() + EscapeHtml(Localizer.Localize(Strings.ada())) + Strings.adb() + sections + Strings.adc();
+            string html = Strings.acl() + Localizer.Language + Strings.acm() + EscapeHtml(Localizer.Localize(Strings.acn())) + Strings.zz() + EscapeHtml(title) + Strings.aco() + EscapeHtml(Localizer.Localize(Strings.acn())) + Strings.zz() + EscapeHtml(title) + Strings.acp() + EscapeHtml(Localizer.FormatLocalized(Strings.aaa(), DateTime.Now.ToString(Strings.aab()))) + Strings.acq() + EscapeHtml(Localizer.FormatLocalized(Strings.acr(), UnitHelper.UnitLabel())) + Strings.acs() + EscapeHtml(Localizer.Localize(Strings.act())) + Strings.acu() + EscapeHtml(Localizer.Localize(Strings.abs())) + Strings.acv() + EscapeHtml(Localizer.Localize(Strings.acw())) + Strings.acx() + EscapeHtml(Localizer.Localize(Strings.abr())) + Strings.acv() + EscapeHtml(Localizer.Localize(Strings.acy())) + Strings.acz() + EscapeHtml(Localizer.Localize(Strings.ada())) + Strings.adb() + sections + Strings.adc();
 
             string path = Path.Combine(folder, fileName);
             // UTF8Encoding(false) writes UTF-8 without a byte-order mark.
