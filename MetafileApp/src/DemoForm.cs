@@ -19,21 +19,21 @@ namespace MetafileApp
 		private System.Windows.Forms.SaveFileDialog dlgSaveDXF;
 		private System.Windows.Forms.CheckBox cbAutoCADVer;
         private MainMenu mMenu;
-		private MenuItem menuItem1;
-		private MenuItem menuItem2;
-		private MenuItem menuItem3;
-		private MenuItem menuItem4;
-		private MenuItem menuItem5;
-		private MenuItem menuItem6;
-		private MenuItem menuItem7;
-		private MenuItem menuItem8;
-		private MenuItem menuItem9;
-        private MenuItem menuItem10;
+		private MenuItem menuFile;
+		private MenuItem menuAbout;
+		private MenuItem menuAboutDXFExporter;
+		private MenuItem menuFormToEmf;
+		private MenuItem menuFormToDXF;
+		private MenuItem menuEmfToDXF;
+		private MenuItem menuDemoDXF;
+		private MenuItem menuSeparator;
+		private MenuItem menuExit;
+        private MenuItem menuDemoEmf;
         private OpenFileDialog dlgOpenEmf;
-		private Button button1;
-		private Button button2;
-		private Button button3;
-		internal Button button4;
+		private Button btnDemo1Emf;
+		private Button btnDemo2Emf;
+		private Button btnDimensionDemo;
+		internal Button btn3DDemo;
 
         public Meta.MetaForm mf1=null;
         private System.ComponentModel.Container components = null;
@@ -84,21 +84,21 @@ namespace MetafileApp
 			this.dlgSaveDXF = new System.Windows.Forms.SaveFileDialog();
 			this.cbAutoCADVer = new System.Windows.Forms.CheckBox();
 			this.mMenu = new System.Windows.Forms.MainMenu();
-			this.menuItem1 = new System.Windows.Forms.MenuItem();
-			this.menuItem4 = new System.Windows.Forms.MenuItem();
-			this.menuItem5 = new System.Windows.Forms.MenuItem();
-			this.menuItem6 = new System.Windows.Forms.MenuItem();
-			this.menuItem7 = new System.Windows.Forms.MenuItem();
-			this.menuItem10 = new System.Windows.Forms.MenuItem();
-			this.menuItem8 = new System.Windows.Forms.MenuItem();
-			this.menuItem9 = new System.Windows.Forms.MenuItem();
-			this.menuItem2 = new System.Windows.Forms.MenuItem();
-			this.menuItem3 = new System.Windows.Forms.MenuItem();
+			this.menuFile = new System.Windows.Forms.MenuItem();
+			this.menuFormToEmf = new System.Windows.Forms.MenuItem();
+			this.menuFormToDXF = new System.Windows.Forms.MenuItem();
+			this.menuEmfToDXF = new System.Windows.Forms.MenuItem();
+			this.menuDemoDXF = new System.Windows.Forms.MenuItem();
+			this.menuDemoEmf = new System.Windows.Forms.MenuItem();
+			this.menuSeparator = new System.Windows.Forms.MenuItem();
+			this.menuExit = new System.Windows.Forms.MenuItem();
+			this.menuAbout = new System.Windows.Forms.MenuItem();
+			this.menuAboutDXFExporter = new System.Windows.Forms.MenuItem();
 			this.dlgOpenEmf = new System.Windows.Forms.OpenFileDialog();
-			this.button1 = new System.Windows.Forms.Button();
-			this.button2 = new System.Windows.Forms.Button();
-			this.button3 = new System.Windows.Forms.Button();
-			this.button4 = new System.Windows.Forms.Button();
+			this.btnDemo1Emf = new System.Windows.Forms.Button();
+			this.btnDemo2Emf = new System.Windows.Forms.Button();
+			this.btnDimensionDemo = new System.Windows.Forms.Button();
+			this.btn3DDemo = new System.Windows.Forms.Button();
 			this.SuspendLayout();
 			// 
 			// btnDemoEmf
@@ -167,126 +167,126 @@ namespace MetafileApp
 			// mMenu
 			// 
 			this.mMenu.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																				  this.menuItem1,
-																				  this.menuItem2});
+																				  this.menuFile,
+																				  this.menuAbout});
 			// 
-			// menuItem1
+			// menuFile
 			// 
-			this.menuItem1.Index = 0;
-			this.menuItem1.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.menuItem4,
-																					  this.menuItem5,
-																					  this.menuItem6,
-																					  this.menuItem7,
-																					  this.menuItem10,
-																					  this.menuItem8,
-																					  this.menuItem9});
-			this.menuItem1.Text = "&File";
+			this.menuFile.Index = 0;
+			this.menuFile.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.menuFormToEmf,
+																					  this.menuFormToDXF,
+																					  this.menuEmfToDXF,
+																					  this.menuDemoDXF,
+																					  this.menuDemoEmf,
+																					  this.menuSeparator,
+																					  this.menuExit});
+			this.menuFile.Text = "&File";
 			// 
-			// menuItem4
+			// menuFormToEmf
 			// 
-			this.menuItem4.Index = 0;
-			this.menuItem4.Text = "&Form paitto Emf...";
-			this.menuItem4.Click += new System.EventHandler(this.btnFormToEmf_Click);
+			this.menuFormToEmf.Index = 0;
+			this.menuFormToEmf.Text = "&Form paitto Emf...";
+			this.menuFormToEmf.Click += new System.EventHandler(this.btnFormToEmf_Click);
 			// 
-			// menuItem5
+			// menuFormToDXF
 			// 
-			this.menuItem5.Index = 1;
-			this.menuItem5.Text = "&Form paintto DXF...";
-			this.menuItem5.Click += new System.EventHandler(this.btnFormToDXF_Click);
+			this.menuFormToDXF.Index = 1;
+			this.menuFormToDXF.Text = "&Form paintto DXF...";
+			this.menuFormToDXF.Click += new System.EventHandler(this.btnFormToDXF_Click);
 			// 
-			// menuItem6
+			// menuEmfToDXF
 			// 
-			this.menuItem6.Index = 2;
-			this.menuItem6.Text = "&Emf convert to DXF...";
-			this.menuItem6.Click += new System.EventHandler(this.btnEmfToDXF_Click);
+			this.menuEmfToDXF.Index = 2;
+			this.menuEmfToDXF.Text = "&Emf convert to DXF...";
+			this.menuEmfToDXF.Click += new System.EventHandler(this.btnEmfToDXF_Click);
 			// 
-			// menuItem7
+			// menuDemoDXF
 			// 
-			this.menuItem7.Index = 3;
-			this.menuItem7.Text = "&Make DXF dirctly...";
-			this.menuItem7.Click += new System.EventHandler(this.btnDemoDXF_Click);
+			this.menuDemoDXF.Index = 3;
+			this.menuDemoDXF.Text = "&Make DXF dirctly...";
+			this.menuDemoDXF.Click += new System.EventHandler(this.btnDemoDXF_Click);
 			// 
-			// menuItem10
+			// menuDemoEmf
 			// 
-			this.menuItem10.Index = 4;
-			this.menuItem10.Text = "&Create demo Emf...";
-			this.menuItem10.Click += new System.EventHandler(this.btnDemoEmf_Click);
+			this.menuDemoEmf.Index = 4;
+			this.menuDemoEmf.Text = "&Create demo Emf...";
+			this.menuDemoEmf.Click += new System.EventHandler(this.btnDemoEmf_Click);
 			// 
-			// menuItem8
+			// menuSeparator
 			// 
-			this.menuItem8.Index = 5;
-			this.menuItem8.Text = "-";
+			this.menuSeparator.Index = 5;
+			this.menuSeparator.Text = "-";
 			// 
-			// menuItem9
+			// menuExit
 			// 
-			this.menuItem9.Index = 6;
-			this.menuItem9.Text = "&Exit";
-			this.menuItem9.Click += new System.EventHandler(this.menuItem9_Click);
+			this.menuExit.Index = 6;
+			this.menuExit.Text = "&Exit";
+			this.menuExit.Click += new System.EventHandler(this.menuExit_Click);
 			// 
-			// menuItem2
+			// menuAbout
 			// 
-			this.menuItem2.Index = 1;
-			this.menuItem2.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
-																					  this.menuItem3});
-			this.menuItem2.Text = "&About";
+			this.menuAbout.Index = 1;
+			this.menuAbout.MenuItems.AddRange(new System.Windows.Forms.MenuItem[] {
+																					  this.menuAboutDXFExporter});
+			this.menuAbout.Text = "&About";
 			// 
-			// menuItem3
+			// menuAboutDXFExporter
 			// 
-			this.menuItem3.Index = 0;
-			this.menuItem3.Text = "&About DXF Exporter...";
-			this.menuItem3.Click += new System.EventHandler(this.menuItem3_Click);
+			this.menuAboutDXFExporter.Index = 0;
+			this.menuAboutDXFExporter.Text = "&About DXF Exporter...";
+			this.menuAboutDXFExporter.Click += new System.EventHandler(this.menuAboutDXFExporter_Click);
 			// 
 			// dlgOpenEmf
 			// 
 			this.dlgOpenEmf.DefaultExt = "*.emf";
 			this.dlgOpenEmf.Filter = "File Emf|*.emf";
 			// 
-			// button1
+			// btnDemo1Emf
 			// 
-			this.button1.Location = new System.Drawing.Point(8, 208);
-			this.button1.Name = "button1";
-			this.button1.Size = new System.Drawing.Size(184, 23);
-			this.button1.TabIndex = 8;
-			this.button1.Text = "Create demo1 EMF(GraphicsPath)";
-			this.button1.Click += new System.EventHandler(this.button1_Click);
+			this.btnDemo1Emf.Location = new System.Drawing.Point(8, 208);
+			this.btnDemo1Emf.Name = "btnDemo1Emf";
+			this.btnDemo1Emf.Size = new System.Drawing.Size(184, 23);
+			this.btnDemo1Emf.TabIndex = 8;
+			this.btnDemo1Emf.Text = "Create demo1 EMF(GraphicsPath)";
+			this.btnDemo1Emf.Click += new System.EventHandler(this.btnDemo1Emf_Click);
 			// 
-			// button2
+			// btnDemo2Emf
 			// 
-			this.button2.Location = new System.Drawing.Point(8, 240);
-			this.button2.Name = "button2";
-			this.button2.Size = new System.Drawing.Size(184, 23);
-			this.button2.TabIndex = 9;
-			this.button2.Text = "Create demo2 EMF(GraphicsPath)";
-			this.button2.Click += new System.EventHandler(this.button2_Click);
+			this.btnDemo2Emf.Location = new System.Drawing.Point(8, 240);
+			this.btnDemo2Emf.Name = "btnDemo2Emf";
+			this.btnDemo2Emf.Size = new System.Drawing.Size(184, 23);
+			this.btnDemo2Emf.TabIndex = 9;
+			this.btnDemo2Emf.Text = "Create demo2 EMF(GraphicsPath)";
+			this.btnDemo2Emf.Click += new System.EventHandler(this.btnDemo2Emf_Click);
 			// 
-			// button3
+			// btnDimensionDemo
 			// 
-			this.button3.Location = new System.Drawing.Point(8, 312);
-			this.button3.Name = "button3";
-			this.button3.Size = new System.Drawing.Size(184, 23);
-			this.button3.TabIndex = 10;
-			this.button3.Text = "Create dimension demo ";
-			this.button3.Click += new System.EventHandler(this.button3_Click);
+			this.btnDimensionDemo.Location = new System.Drawing.Point(8, 312);
+			this.btnDimensionDemo.Name = "btnDimensionDemo";
+			this.btnDimensionDemo.Size = new System.Drawing.Size(184, 23);
+			this.btnDimensionDemo.TabIndex = 10;
+			this.btnDimensionDemo.Text = "Create dimension demo ";
+			this.btnDimensionDemo.Click += new System.EventHandler(this.btnDimensionDemo_Click);
 			// 
-			// button4
+			// btn3DDemo
 			// 
-			this.button4.Location = new System.Drawing.Point(8, 272);
-			this.button4.Name = "button4";
-			this.button4.Size = new System.Drawing.Size(184, 23);
-			this.button4.TabIndex = 17;
-			this.button4.Text = "Create 3D demo";
-			this.button4.Click += new System.EventHandler(this.button4_Click);
+			this.btn3DDemo.Location = new System.Drawing.Point(8, 272);
+			this.btn3DDemo.Name = "btn3DDemo";
+			this.btn3DDemo.Size = new System.Drawing.Size(184, 23);
+			this.btn3DDemo.TabIndex = 17;
+			this.btn3DDemo.Text = "Create 3D demo";
+			this.btn3DDemo.Click += new System.EventHandler(this.btn3DDemo_Click);
 			// 
 			// DemoForm
 			// 
 			this.AutoScaleBaseSize = new System.Drawing.Size(5, 13);
 			this.AutoScroll = true;
 			this.ClientSize = new System.Drawing.Size(520, 350);
-			this.Controls.Add(this.button4);
-			this.Controls.Add(this.button3);
-			this.Controls.Add(this.button2);
-			this.Controls.Add(this.button1);
+			this.Controls.Add(this.btn3DDemo);
+			this.Controls.Add(this.btnDimensionDemo);
+			this.Controls.Add(this.btnDemo2Emf);
+			this.Controls.Add(this.btnDemo1Emf);
 			this.Controls.Add(this.cbAutoCADVer);
 			this.Controls.Add(this.btnDemoDXF);
 			this.Controls.Add(this.btnFormToDXF);
@@ -298,7 +298,7 @@ namespace MetafileApp
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "DXF Export C# Demo";
 			this.Load += new System.EventHandler(this.DemoForm_Load);
-			this.Paint += new System.Windows.Forms.PaintEventHandler(this.Form1_Paint);
+			this.Paint += new System.Windows.Forms.PaintEventHandler(this.DemoForm_Paint);
 			this.ResumeLayout(false);
 
 		}
@@ -355,7 +355,7 @@ namespace MetafileApp
         /// once. Later repaints return early, and a non-null mf1 is what enables the Form To Emf
         /// and Form To DXF actions.
         /// </summary>
-        private void Form1_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
+        private void DemoForm_Paint(object sender, System.Windows.Forms.PaintEventArgs e)
         {
 			if (mf1==null)
 				mf1=new Meta.MetaForm(this,EmfType.EmfPlusDual,true);
@@ -650,19 +650,19 @@ namespace MetafileApp
 				DXF.DXFExport.autoCADVer=DXF.AutoCADVersion.Version13;
 		}
 
-		private void menuItem3_Click(object sender, System.EventArgs e)
+		private void menuAboutDXFExporter_Click(object sender, System.EventArgs e)
 		{
 			// Character 13 puts the link on a second line of the message box.
 			MessageBox.Show("DXF Export .NET "+(char)13+
 				"www.dxf-exporter.example");
 		}
 
-		private void menuItem9_Click(object sender, System.EventArgs e)
+		private void menuExit_Click(object sender, System.EventArgs e)
 		{
 			this.Close();
 		}
 
-		private void button1_Click(object sender, System.EventArgs e)
+		private void btnDemo1Emf_Click(object sender, System.EventArgs e)
 		{
 			if (dlgSave.ShowDialog()!=DialogResult.OK)
 				return;
@@ -746,7 +746,7 @@ namespace MetafileApp
 			mf.Free();
 		}
 
-		private void button2_Click(object sender, System.EventArgs e)
+		private void btnDemo2Emf_Click(object sender, System.EventArgs e)
 		{
 			if (dlgSave.ShowDialog()!=DialogResult.OK)
 				return;
@@ -800,7 +800,7 @@ namespace MetafileApp
 			mf.Free();
 		}
 
-		private void button3_Click(object sender, System.EventArgs e)
+		private void btnDimensionDemo_Click(object sender, System.EventArgs e)
 		{
 			if (dlgSaveDXF.ShowDialog()!=DialogResult.OK)
 				return;
@@ -882,7 +882,7 @@ namespace MetafileApp
 			}			
 		}
 
-		private void button4_Click(object sender, System.EventArgs e)
+		private void btn3DDemo_Click(object sender, System.EventArgs e)
 		{
 			if (dlgSaveDXF.ShowDialog()!=DialogResult.OK)
 				return;
