@@ -36,7 +36,7 @@ namespace Tests
             return path;
         }
 
-        /// <summary>Job 5, Make DXF directly: the calls of the demo, in its order.</summary>
+        /// <summary>Make DXF directly: the calls of the demo, in its order.</summary>
         [Fact]
         public void MakeDxfDirectlyWritesTheDemoDrawing()
         {
@@ -109,7 +109,7 @@ namespace Tests
             Assert.Equal(11, ltype.Number(40));
         }
 
-        /// <summary>Job 7: the static version decides $ACADVER and the polyline form.</summary>
+        /// <summary>The static version decides $ACADVER and the polyline form.</summary>
         [Fact]
         public void VersionSwitchesBetweenR13AndR14()
         {
@@ -125,7 +125,7 @@ namespace Tests
             Assert.Equal(new[] { "LWPOLYLINE", "4", "1" }, new[] { polyline.Type, polyline[90], polyline[70] });
         }
 
-        /// <summary>Job 12: a dimension with its own arrows, in an anonymous block.</summary>
+        /// <summary>A dimension with its own arrows, in an anonymous block.</summary>
         [Fact]
         public void DimensionDrawsLinesArrowsAndTextInItsBlock()
         {
@@ -230,7 +230,7 @@ namespace Tests
             Assert.Equal(new[] { "0-10", "20-30" }, atTen);
         }
 
-        /// <summary>Job 13: point2's Z lifts a hatch, point3 turns its plane (arbitrary axis rule).</summary>
+        /// <summary>The Z of point2 lifts a hatch, point3 turns its plane (arbitrary axis rule).</summary>
         [Fact]
         public void HatchElevationAndExtrusionPlaceItIn3D()
         {

@@ -40,7 +40,7 @@ namespace Tests
             return result;
         }
 
-        /// <summary>Job 20: lines, circles and arcs widen the extents and are saved.</summary>
+        /// <summary>Lines, circles and arcs widen the extents and are saved.</summary>
         [Fact]
         public void WriterKeepsExtentsAndSaves()
         {
@@ -59,7 +59,7 @@ namespace Tests
             Assert.Equal(new[] { Strings.vl(), Strings.vn(), Strings.vo() }.Select(t => t + ":" + Strings.wx()), Written(path));
         }
 
-        /// <summary>Job 21: extents of a file, in the unit its header gives.</summary>
+        /// <summary>Extents of a file, in the unit its header gives.</summary>
         [Fact]
         public void ReadsExtentsInTheFileUnit()
         {
@@ -92,7 +92,7 @@ namespace Tests
             Assert.Empty(layout.Segments);
         }
 
-        /// <summary>Job 23: side lines of a file become numbered dimensions, written with their sheet into one page.</summary>
+        /// <summary>Side lines of a file become numbered dimensions, written with their sheet into one page.</summary>
         [Fact]
         public void SideLinesOfAFileBecomeNumberedDimensionsInTheReport()
         {
@@ -146,7 +146,7 @@ namespace Tests
             Assert.Equal(new[] { "10", "50", "51", "10", "42", "10", "11", "41", "42" }, changed);
         }
 
-        /// <summary>Job 22: the rotation that gives the smallest box, kept wider than tall.</summary>
+        /// <summary>The rotation that gives the smallest box, kept wider than tall.</summary>
         [Fact]
         public void MinAreaRotationTurnsTheLongSideHorizontal()
         {

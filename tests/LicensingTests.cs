@@ -59,7 +59,7 @@ namespace Tests
 
         private static DateTime Day(int day) => new DateTime(2026, 1, day, 0, 0, 0, DateTimeKind.Utc);
 
-        /// <summary>Job 16: old files and the old registry value are copied, nothing is overwritten.</summary>
+        /// <summary>Old files and the old registry value are copied, nothing is overwritten.</summary>
         [Fact]
         public void FirstUseMigratesOldDataWithoutOverwriting()
         {
@@ -68,7 +68,7 @@ namespace Tests
             Assert.Equal("old blob", migration.MigratedValue);
         }
 
-        /// <summary>Job 14: the licence cache is saved encrypted, loaded and deleted.</summary>
+        /// <summary>The licence cache is saved encrypted, loaded and deleted.</summary>
         [Fact]
         public void LicenceIsSavedLoadedAndDeleted()
         {
@@ -81,7 +81,7 @@ namespace Tests
             Assert.Null(LicenceStore.LoadLicence());
         }
 
-        /// <summary>Job 15: with no copy a trial starts now, and both copies are written.</summary>
+        /// <summary>With no copy a trial starts now, and both copies are written.</summary>
         [Fact]
         public void NewTrialStartsNowInBothCopies()
         {
@@ -128,7 +128,7 @@ namespace Tests
             typeof(WireGauge).GetField("cachedUseMetric", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
         }
 
-        /// <summary>Job 17: the saved language picks the translation; formatting follows it.</summary>
+        /// <summary>The saved language picks the translation; formatting follows it.</summary>
         [Fact]
         public void SavedLanguageTranslates()
         {
@@ -169,7 +169,7 @@ namespace Tests
             Assert.Equal(Strings.rv(), Localizer.Localize(Strings.rv()));
         }
 
-        /// <summary>Job 18: the metric setting is read once from the saved options.</summary>
+        /// <summary>The metric setting is read once from the saved options.</summary>
         [Fact]
         public void MetricSettingIsReadFromTheSavedOptions()
         {
@@ -185,7 +185,7 @@ namespace Tests
 
     public class WireGaugeTests : TestBase
     {
-        /// <summary>Job 18: 1.5 mm of plain steel is gauge 16.</summary>
+        /// <summary>1.5 mm of plain steel is gauge 16.</summary>
         [Fact]
         public void FindsGaugeOfPlainSteel()
         {
@@ -225,7 +225,7 @@ namespace Tests
             return new BodyPointCollector { Body = body, Origin = new[] { 0.01, 0.02, 0 }, Transform = transform };
         }
 
-        /// <summary>Job 19: vertices and circle centres, in mm from the origin.</summary>
+        /// <summary>Vertices and circle centres, in mm from the origin.</summary>
         [Fact]
         public void CollectsVerticesAndCircleCentresInMillimetres()
         {

@@ -47,7 +47,7 @@ namespace Tests
 
         private static List<string> Types(string dxf) => DxfFile.Entities(dxf).Select(e => e.Type).ToList();
 
-        /// <summary>Job 1: the first paint records the demo, which then stays on the form.</summary>
+        /// <summary>The first paint records the demo, which then stays on the form.</summary>
         [Fact]
         public void FirstPaintRecordsTheDemoAndShowsIt()
         {
@@ -60,7 +60,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 2: Form To Emf saves a complete EMF whose header totals match.</summary>
+        /// <summary>Form To Emf saves a complete EMF whose header totals match.</summary>
         [Fact]
         public void FormToEmfSavesTheRecording()
         {
@@ -80,7 +80,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Job 3: Form To DXF converts the recording within the client area.</summary>
+        /// <summary>Form To DXF converts the recording within the client area.</summary>
         [Fact]
         public void FormToDxfConvertsTheRecording()
         {
@@ -102,7 +102,7 @@ namespace Tests
             }
         }
 
-        /// <summary>Jobs 6 and 4: Create demo EMF into a file, then convert that file to DXF beside it.</summary>
+        /// <summary>Create demo EMF into a file, then convert that file to DXF beside it.</summary>
         [Fact]
         public void DemoEmfFileConvertsBesideItself()
         {
@@ -135,7 +135,7 @@ namespace Tests
             return mf;
         }
 
-        /// <summary>Job 10: paths of lines, béziers and closed figures, recorded as path records.</summary>
+        /// <summary>Paths of lines, béziers and closed figures, recorded as path records.</summary>
         [Fact]
         public void GraphicsPathsRecordAsPathsAndConvert()
         {
@@ -167,7 +167,7 @@ namespace Tests
 
         private static string ColorIndex(Color c) => DXF.DXFExport.ColorToDXF(c).ToString();
 
-        /// <summary>Job 11: a closed line figure comes back as a closed polyline.</summary>
+        /// <summary>A closed line figure comes back as a closed polyline.</summary>
         [Fact]
         public void ClosedFigureBecomesClosedPolyline()
         {
